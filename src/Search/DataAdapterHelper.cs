@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.SqlClient;
 using TrackIt.Core.DataAccess;
 using TrackIt.Utility.Common.Logging;
-using TrackIt.Utility.Common.NameValueCollection;
 using TrackIt.Framework.ErrorHandling;
 
 namespace TrackIt.Core.Search.DTSearchImpl

@@ -5,9 +5,7 @@ using TrackIt.Core.DataAccess;
 using System.Text;
 
 using TrackIt.Utility.Common;
-using TrackIt.Utility.Common.IO;
 using TrackIt.Utility.Common.Logging;
-using TrackIt.Utility.Common.NameValueCollection;
 using TrackIt.Framework.ErrorHandling;
 
 
@@ -36,7 +34,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
         {
             _configuration = configuration;
             _indexHandler = indexHandler;
-            using (DataAccess dataAccess = DataAccessFactory.GetInstance())
+            using (DataAccess.DataAccess dataAccess = DataAccessFactory.GetInstance())
             {
                 _connection = dataAccess.GetConnection(indexHandler.NonOLEConnectionString);
             }
@@ -75,7 +73,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
             this.Clear();
 
             Log.Debug(string.Format("LoadData SQL:{0} Table:{1}", sql, tableName));
-            using (DataAccess dataAccess = DataAccessFactory.GetInstance())
+            using (DataAccess.DataAccess dataAccess = DataAccessFactory.GetInstance())
             {
                 DataSet dataSet = new DataSet();
                 try

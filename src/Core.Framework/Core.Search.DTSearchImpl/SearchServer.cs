@@ -102,7 +102,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 using (Configuration.Configuration service = TrackIt.Core.Configuration.ConfigurationFactory.GetInstance())
                 {
                     string configurationServiceUri = service.GetInstanceInformation().Uri;
-                    Log.InfoForce(ServiceLoggingCategory, string.Format(
+                    Log.InfoForce(Search.ServiceLoggingCategory, string.Format(
                         "{0} accessing Configuration Service at {1}",
                         indentation,
                         configurationServiceUri
@@ -169,7 +169,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
 
             string indentation = string.Format("*** Stopped Search Service.");
             ConfigurationLog.Info(indentation);
-            Log.InfoForce(ServiceLoggingCategory, indentation);
+            Log.InfoForce(Search.ServiceLoggingCategory, indentation);
 
             RemotingHelper.RemotingServerChannel = null;
             if (_runningThread != null && _runningThread.IsAlive)

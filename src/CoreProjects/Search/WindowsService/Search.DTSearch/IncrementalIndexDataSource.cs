@@ -113,7 +113,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
             {
                 if (_generalConfiguration == null)
                 {
-                    _generalConfiguration = ConfigurationManager.General;
+                    _generalConfiguration = Search.ConfigurationManager.General;
                 }
 
                 return _generalConfiguration;
@@ -126,7 +126,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
             {
                 if (_searchDefinitionsConfiguration == null)
                 {
-                    _searchDefinitionsConfiguration = ConfigurationManager.SearchDefinitions;
+                    _searchDefinitionsConfiguration = Search.ConfigurationManager.SearchDefinitions;
                 }
 
                 return _searchDefinitionsConfiguration;
@@ -1345,21 +1345,6 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 return dt.ToShortDateString();
             }
             return dt.ToString();
-        }
-
-        private string GetColumnString( IndexedTable indexedTable)
-        {
-
-            StringBuilder columnString = new StringBuilder();
-            columnString.Append(indexedTable.PrimaryKeyColumn.Name);
-            foreach (string columnName in indexedTable.IndexedColumns.Keys)
-            {
-                columnString.Append("," + indexedTable.IndexedColumns[columnName].Name);
-            }
-            columnString.Append(" ");
-
-            return columnString.ToString();
-
         }
 
         private int Max(int i, int j)
