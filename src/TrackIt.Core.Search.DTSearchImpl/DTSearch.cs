@@ -639,9 +639,9 @@ namespace TrackIt.Core.Search.DTSearchImpl
                         {
                             using (session = session.Connect())
                             {
-                                dataSet = da.ExecuteSQLQueryAsDataSet(session, query.ToString(), tableData.TableDefinition.TableName, true);
+                                dataSet.Merge(da.ExecuteSQLQueryAsDataSet(session, query.ToString(), tableData.TableDefinition.TableName, true));
                                 if ((dataSet != null) &&
-                                    (dataSet.Tables.Count == 1))
+                                    (dataSet.Tables.Contains(tableData.TableDefinition.TableName)))
                                 {
                                     DataTable resultDataTable = dataSet.Tables[tableData.TableDefinition.TableName];
                                     int numRows = resultDataTable.Rows.Count;
@@ -1275,6 +1275,15 @@ namespace TrackIt.Core.Search.DTSearchImpl
                         Log.InfoForce(ServiceLoggingCategory, "Search startup: Found incremental lock file.  Deleting " + incrementalIndexLockFileName);
                     }
                     System.IO.File.Delete(incrementalIndexLockFileName);
+                }
+
+                // a full index asked for on restart: remove its lock file and run the full index in the background.
+                string fullIndexOnRestartFileName = System.IO.Path.Combine(GeneralConfiguration.DatabaseIndexLocation, FullIndexOnRestartFileName);
+                if (System.IO.File.Exists(fullIndexOnRestartFileName))
+                {
+                    Log.InfoForce(ServiceLoggingCategory, "Search startup: Found full index on restart lock file.  Deleting " + fullIndexOnRestartFileName);
+                    System.IO.File.Delete(fullIndexOnRestartFileName);
+                    new TrackIt.Utility.Threading.ThreadWorker(new FullIndexJobWorker(this)).Start();
                 }
 
                 try
