@@ -34,14 +34,10 @@ namespace TrackIt.Core.DataAccess
         }
 
         /// <summary>
-        /// A new, closed connection to the database in the configured dialect.
+        /// A new, closed connection to the database: SQL Server's client, the one dialect supported.
         /// </summary>
         public IDbConnection GetConnection(string connectionString)
         {
-            if (!DatabaseDialectHelper.NhibernateConfiguration.IsSQLServerDialect)
-            {
-                throw new DataAccessException(ErrorCode.ConfigurationError);
-            }
             return new SqlConnection(connectionString);
         }
 

@@ -1,0 +1,255 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using TrackIt.Core.Search.DTSearchImpl;
+using Xunit;
+
+namespace TrackIt.Core.Search.Tests
+{
+    /// <summary>
+    /// One test per job of the Search service, through SearchFactory as the program joins the classes.
+    /// </summary>
+    [Collection("Search")]
+    public class JobTests
+    {
+        private readonly SearchFixture _fixture;
+
+        public JobTests(SearchFixture fixture)
+        {
+            _fixture = fixture;
+            _fixture.Reset();
+        }
+
+        internal static SearchResults Find(Search search, string request, string fileConditions = "")
+        {
+            SearchHandler handler = new SearchHandler();
+            handler.SearchTerms = request;
+            handler.FileConditions = fileConditions;
+            return search.PerformSearch(handler);
+        }
+
+        internal static string Ids(SearchResults results, string table)
+        {
+            return results.ContainsKey(table) ? string.Join(",", results[table].Identifiers.OrderBy(id => int.Parse(id))) : "";
+        }
+
+        private Search Local()
+        {
+            return SearchFactory.GetInstance(_fixture.Credentials);
+        }
+
+        [Fact]
+        public void ServiceServesRemoteClientsUntilStopped()
+        {
+            SearchServer server = new SearchServer();
+            Thread starter = new Thread(server.Start);
+            starter.Start();
+            starter.Join();
+            try
+            {
+                Assert.True(server.IsRunning);
+                using (Search remote = new SearchRemote())
+                {
+                    remote.OnInit(_fixture.Credentials);
+                    remote.PerformIndex(new IndexHandler(_fixture.Credentials));
+                    SearchResults results = Find(remote, "laserjet or materiel");
+                    Assert.Equal("2", Ids(results, "WORKSTAT"));
+                    Assert.Equal("100", Ids(results, "TASKS"));
+                    Assert.Equal("tcp://" + Environment.MachineName + ":18191/Search", remote.GetInstanceInformation().Uri);
+                    Assert.True(remote.IsRunning);
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+            Assert.False(server.IsRunning);
+            using (Search remote = new SearchRemote())
+            {
+                remote.OnInit(_fixture.Credentials);
+                Assert.Throws<SearchException>(() => remote.GetIndexInfo());
+            }
+        }
+
+        [Fact]
+        public void ServiceWithoutPortEndsWithMinusOne()
+        {
+            string folder = Path.Combine(_fixture.Folder, "noport");
+            Directory.CreateDirectory(folder);
+            foreach (string file in new string[] { "TrackIt.Search.Service.exe", "TrackIt.Core.Search.DTSearchImpl.dll", "TrackIt.Framework.dll", "dtSearch.dll" })
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file), true);
+            }
+            string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            File.WriteAllText(Path.Combine(folder, "TrackIt.Search.Service.exe.config"), config.Replace("key=\"RemotingPort\"", "key=\"NoPort\""));
+            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(folder, "TrackIt.Search.Service.exe"));
+            start.UseShellExecute = false;
+            start.RedirectStandardError = true;
+            using (Process process = Process.Start(start))
+            {
+                string errors = process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+                Assert.Equal(255, process.ExitCode);
+                Assert.Contains("Port Number = 0", errors);
+            }
+        }
+
+        [Fact]
+        public void SearchFindsRecordsOfTwoTablesAndReportsBadRequests()
+        {
+            using (Search search = Local())
+            {
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                SearchResults results = Find(search, "(boston or printer) and not hr*");
+                Assert.Equal("1", Ids(results, "WORKSTAT"));
+                Assert.Equal("WS_NUM", results["WORKSTAT"].TableDefinition.IdentifierColumn);
+                Assert.Equal("100", Ids(results, "TASKS"));
+                Assert.Equal(2, results.ResultsCount);
+                Assert.Equal("1,3", Ids(Find(search, "boston or printer", "xfilter(name \"db://Inventory-*\")"), "WORKSTAT") + Ids(Find(search, "printer", "xfilter(name \"db://Inventory-*\")"), "TASKS"));
+                Assert.Equal("1", Ids(Find(search, "ws_user contains alice"), "WORKSTAT"));
+                Assert.NotEmpty(Find(search, "(boston").Errors);
+                SearchHandler elsewhere = new SearchHandler();
+                elsewhere.SearchTerms = "boston";
+                elsewhere.IndexPath = Path.Combine(_fixture.Folder, "no-index");
+                SearchResults unopened = search.PerformSearch(elsewhere);
+                Assert.NotEmpty(unopened.Errors);
+                Assert.Equal(0, unopened.Count);
+            }
+        }
+
+        [Fact]
+        public void FullIndexIndexesEveryTableAndWritesItsFiles()
+        {
+            _fixture.Execute("INSERT INTO DBChangeLog VALUES (7, 'TASKS', 100, 'U', 'SUMMARY')");
+            using (Search search = Local())
+            {
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                Assert.Equal(5, search.GetIndexInfo().DocCount);
+                Assert.Equal("2", Ids(Find(search, "laserjet"), "WORKSTAT"));
+                Assert.Equal(0, Find(search, "deskjet").Count);
+                Assert.Equal("101", Ids(Find(search, "logiciel"), "TASKS"));
+                Assert.Equal("1", Ids(Find(search, "\"3/1/2023\" or \"03/01/2023\""), "WORKSTAT"));
+            }
+            Assert.Equal("7", File.ReadAllText(Path.Combine(_fixture.IndexPath, "LastDBChangeLogId.txt")).Trim());
+            Assert.True(File.Exists(Path.Combine(_fixture.IndexPath, "LastFullIndexStamp.txt")));
+            Assert.False(File.Exists(Path.Combine(_fixture.IndexPath, "CurrentlyFullIndexing.lock")));
+        }
+
+        [Fact]
+        public void IncrementalIndexAppliesInsertsUpdatesAndDeletes()
+        {
+            using (Search search = Local())
+            {
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                _fixture.Execute(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "examples", "SearchClient", "SampleChanges.sql")));
+                search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
+                Assert.Equal("102", Ids(Find(search, "cable"), "TASKS"));
+                Assert.Equal("2", Ids(Find(search, "lt09"), "WORKSTAT"));
+                Assert.Equal(0, Find(search, "lt07").Count);
+                Assert.Equal("", Ids(Find(search, "carol"), "WORKSTAT"));
+                Assert.Equal(5, search.GetIndexInfo().DocCount);
+            }
+            Assert.Equal("3", File.ReadAllText(Path.Combine(_fixture.IndexPath, "LastDBChangeLogId.txt")).Trim());
+        }
+
+        [Fact]
+        public void FullIndexOnRestartRunsWhenTheServiceInitializesAgain()
+        {
+            using (Search search = Local())
+            {
+                search.PerformFullIndexOnRestart();
+                Assert.True(File.Exists(Path.Combine(_fixture.IndexPath, "FullIndexOnRestart.lock")));
+                Assert.Equal(0, search.GetIndexInfo().DocCount);
+                new SearchServer().Reinitialize(null);
+                Assert.False(File.Exists(Path.Combine(_fixture.IndexPath, "FullIndexOnRestart.lock")));
+                Stopwatch waited = Stopwatch.StartNew();
+                while ((search.GetIndexInfo().DocCount < 5 || search.GetCurrentFullIndexJobStatus().IsRunning) && waited.Elapsed.TotalSeconds < 30)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal(5, search.GetIndexInfo().DocCount);
+            }
+        }
+
+        [Fact]
+        public void DataSetHoldsTheRecordsOfEveryTableFound()
+        {
+            using (Search search = Local())
+            {
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                SearchResults results = Find(search, "boston or printer");
+                DataSet all = search.GetSearchResultsAsDataSet(_fixture.Credentials, results);
+                Assert.Equal(2, all.Tables.Count);
+                Assert.Equal(2, all.Tables["WORKSTAT"].Rows.Count);
+                Assert.Equal("Printer jams on tray 2", all.Tables["TASKS"].Rows[0]["SUMMARY"]);
+                TableDefinitionCollection definitions = new TableDefinitionCollection();
+                definitions.Add(new TableDefinition("WORKSTAT", "WS_NUM"));
+                definitions[0].Columns.Add("WS_NAME");
+                DataSet named = search.GetSearchResultsAsDataSet(_fixture.Credentials, results, definitions);
+                Assert.Single(named.Tables);
+                Assert.Equal(new string[] { "WS_NUM", "WS_NAME" }, named.Tables["WORKSTAT"].Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            }
+        }
+
+        [Fact]
+        public void StatusTellsTheLastRunsOfBothJobs()
+        {
+            using (Search search = Local())
+            {
+                DateTime before = DateTime.Now.AddSeconds(-1);
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
+                FullIndexJobStatus full = search.GetCurrentFullIndexJobStatus();
+                IncrementalIndexJobStatus incremental = search.GetIncrementalIndexJobStatus();
+                Assert.False(full.IsRunning || incremental.IsRunning);
+                Assert.True(full.LastRun >= before && incremental.LastRun >= full.LastRun);
+                Assert.True(full.IsIndexingEnabled && incremental.IsIndexingEnabled);
+                Assert.Equal(full.LastRun.Value.Ticks.ToString(), File.ReadAllText(Path.Combine(_fixture.IndexPath, "LastFullIndexStamp.txt")));
+                Assert.Equal(incremental.LastRun.Value.Ticks.ToString(), File.ReadAllText(Path.Combine(_fixture.IndexPath, "LastIncrementalIndexStamp.txt")));
+            }
+        }
+
+        [Fact]
+        public void DisabledIndexingMakesFullIndexDoNothing()
+        {
+            using (Search search = Local())
+            {
+                search.EnableIndexing(false);
+                Assert.False(search.GetCurrentFullIndexJobStatus().IsIndexingEnabled);
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                Assert.Equal(0, search.GetIndexInfo().DocCount);
+                search.EnableIndexing(true);
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                Assert.Equal(5, search.GetIndexInfo().DocCount);
+            }
+        }
+
+        [Fact]
+        public void IndexInfoTellsDocumentCountAndUpdateTime()
+        {
+            using (Search search = Local())
+            {
+                DateTime before = DateTime.Now.AddSeconds(-1);
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                dtSearch.Engine.IndexInfo info = search.GetIndexInfo();
+                Assert.Equal(5, info.DocCount);
+                Assert.True(info.UpdatedDate >= before);
+            }
+        }
+
+        [Fact]
+        public void LocalInstanceDescribesItself()
+        {
+            using (Search search = Local())
+            {
+                Assert.Equal("tcp://" + Environment.MachineName + ":18191/Search", search.GetInstanceInformation().Uri);
+                Assert.True(search.IsRunning);
+                Assert.Equal(18191, search.Port);
+            }
+        }
+    }
+}
