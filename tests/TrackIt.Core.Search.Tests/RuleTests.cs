@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using TrackIt.Core.Search.DTSearchImpl;
+using Xunit;
+
+namespace TrackIt.Core.Search.Tests
+{
+    /// <summary>
+    /// The rules the jobs rest on.
+    /// </summary>
+    [Collection("Search")]
+    public class RuleTests
+    {
+        private readonly SearchFixture _fixture;
+
+        public RuleTests(SearchFixture fixture)
+        {
+            _fixture = fixture;
+            _fixture.Reset();
+        }
+
+        private Search Local()
+        {
+            return SearchFactory.GetInstance(_fixture.Credentials);
+        }
+
+        [Fact]
+        public void FullIndexReadsEveryBlockUnlessRowsAreLimited()
+        {
+            using (Search search = Local())
+            {
+                Search.ConfigurationManager.General.FullIndexBlockSize = 2;
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                Assert.Equal(5, search.GetIndexInfo().DocCount);
+                Assert.Equal("1,2,3", JobTests.Ids(JobTests.Find(search, "ws_name contains *"), "WORKSTAT"));
+
+                Search.ConfigurationManager.General.DevelopmentNumRowsToIndex = 1;
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                Assert.Equal("1", JobTests.Ids(JobTests.Find(search, "ws_name contains *"), "WORKSTAT"));
+                Assert.Equal("100", JobTests.Ids(JobTests.Find(search, "summary contains *"), "TASKS"));
+            }
+        }
+
+        [Fact]
+        public void IncrementalIndexFollowsTheChangeLogRules()
+        {
+            using (Search search = Local())
+            {
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                // inserted then deleted: neither indexed nor removed
+                _fixture.Execute("INSERT INTO TASKS (WOID, SUMMARY) VALUES (103, 'Ephemeral request')");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (1, 'TASKS', 103, 'I', 'SUMMARY')");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (2, 'TASKS', 103, 'D', 'SUMMARY')");
+                // a WORKSTAT column that is not searched: not re-indexed
+                _fixture.Execute("UPDATE WORKSTAT SET WS_USER = 'Zed Quinn' WHERE WS_NUM = 1");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (3, 'WORKSTAT', 1, 'U', 'WS_PURCHASED')");
+                // a new audit of an asset, and a sticky component: the asset is re-indexed with its components
+                _fixture.Execute("UPDATE WORKSTATION_COMPONENT SET ComponentValue = 'OfficeJet 9' WHERE WorkstationComponentId = 2");
+                _fixture.Execute("INSERT INTO WORKSTATION_AUDIT_HISTORY VALUES (8, 2, NULL)");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (4, 'WORKSTATION_AUDIT_HISTORY', 8, 'I', NULL)");
+                _fixture.Execute("UPDATE WORKSTAT SET WS_DEPT = 'Payroll' WHERE WS_NUM = 3");
+                _fixture.Execute("INSERT INTO WORKSTATION_STICKY_COMPONENTS VALUES (5, 3, NULL)");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (5, 'WORKSTATION_STICKY_COMPONENTS', 5, 'U', NULL)");
+                search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
+
+                Assert.Equal(0, JobTests.Find(search, "ephemeral").Count);
+                Assert.Equal(0, JobTests.Find(search, "zed").Count);
+                Assert.Equal("2", JobTests.Ids(JobTests.Find(search, "officejet"), "WORKSTAT"));
+                Assert.Equal("3", JobTests.Ids(JobTests.Find(search, "payroll"), "WORKSTAT"));
+                Assert.Equal(5, search.GetIndexInfo().DocCount);
+            }
+            Assert.Equal("5", File.ReadAllText(Path.Combine(_fixture.IndexPath, "LastDBChangeLogId.txt")).Trim());
+            Assert.Empty(Directory.GetFiles(Path.Combine(_fixture.IndexPath, "Temp")));
+        }
+
+        [Fact]
+        public void IncrementalIndexWaitsForAFullIndex()
+        {
+            _fixture.Execute("INSERT INTO DBChangeLog VALUES (1, 'TASKS', 100, 'U', 'SUMMARY')");
+            using (Search search = Local())
+            {
+                search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
+                Assert.Equal(0, search.GetIndexInfo().DocCount);
+            }
+            Assert.False(File.Exists(Path.Combine(_fixture.IndexPath, "LastDBChangeLogId.txt")));
+            Assert.False(File.Exists(Path.Combine(_fixture.IndexPath, "CurrentlyIncrementallyIndexing.lock")));
+        }
+
+        [Fact]
+        public void InitializationRemovesALeftIncrementalLock()
+        {
+            Directory.CreateDirectory(_fixture.IndexPath);
+            string lockFile = Path.Combine(_fixture.IndexPath, "CurrentlyIncrementallyIndexing.lock");
+            File.WriteAllText(lockFile, "left by a stopped service");
+            new SearchServer().Reinitialize(null);
+            Assert.False(File.Exists(lockFile));
+        }
+
+        [Fact]
+        public void FilterKeepsTheDefinedTablesWithTheirColumns()
+        {
+            SearchResults results = new SearchResults();
+            results.Add("WORKSTAT", new TableData(new TableDefinition("WORKSTAT", "WS_NUM")));
+            results["WORKSTAT"].Identifiers.AddRange(new string[] { "1", "3" });
+            results.Add("TASKS", new TableData(new TableDefinition("TASKS", "WOID")));
+            results["TASKS"].Identifiers.Add("100");
+            TableDefinitionCollection definitions = new TableDefinitionCollection();
+            definitions.Add(new TableDefinition("workstat", "WS_NUM"));
+            definitions[0].Columns.Add("WS_NAME");
+            definitions.Add(new TableDefinition("PROBLEMS", "ID"));
+
+            SearchResults filtered = results.Filter(definitions);
+
+            Assert.Equal(new string[] { "workstat" }, filtered.Keys);
+            Assert.Equal(new string[] { "1", "3" }, filtered["workstat"].Identifiers);
+            Assert.Equal(new string[] { "WS_NAME" }, filtered["workstat"].TableDefinition.Columns);
+        }
+
+        [Fact]
+        public void FullIndexRefusesADialectOtherThanSqlServer()
+        {
+            TrackIt.Core.DataAccess.DataAccess.ConfigurationManager.ConnectionInformationConfiguration.Dialect = "NHibernate.Dialect.Oracle10gDialect";
+            using (Search search = Local())
+            {
+                Exception exception = Assert.ThrowsAny<Exception>(() => search.PerformIndex(new IndexHandler(_fixture.Credentials)));
+                Assert.Contains("ConfigurationError", exception.Message);
+                Assert.False(search.GetCurrentFullIndexJobStatus().IsRunning);
+            }
+        }
+    }
+}
