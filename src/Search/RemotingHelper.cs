@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Configuration;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Serialization.Formatters;
@@ -24,8 +23,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
         /// </summary>
         public RemotingHelper()
         {
-            _remotingHost = ConfigurationManager.AppSettings["RemotingHost"];
-            int.TryParse(ConfigurationManager.AppSettings["RemotingPort"], out _remotingPort);
+            _remotingHost = GeneralConfiguration.Setting("RemotingHost");
+            _remotingPort = GeneralConfiguration.IntegerSetting("RemotingPort");
         }
 
         #region Properties
@@ -46,7 +45,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
         /// <summary>The name the service is registered under.</summary>
         public string RemotingRegistrationName
         {
-            get { return ConfigurationManager.AppSettings["RemotingRegistrationName"]; }
+            get { return GeneralConfiguration.Setting("RemotingRegistrationName"); }
         }
 
         /// <summary>

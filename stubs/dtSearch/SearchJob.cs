@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace dtSearch.Engine
@@ -123,8 +124,7 @@ namespace dtSearch.Engine
                 _errors.Add(exception.Message);
                 found.Clear();
             }
-            List<SearchResultsItem> best = new List<SearchResultsItem>(found);
-            best.Sort((a, b) => b.HitCount != a.HitCount ? b.HitCount.CompareTo(a.HitCount) : found.IndexOf(a).CompareTo(found.IndexOf(b)));
+            List<SearchResultsItem> best = found.OrderByDescending(item => item.HitCount).ToList();
             if (MaxFilesToRetrieve > 0 && best.Count > MaxFilesToRetrieve)
             {
                 best.RemoveRange(MaxFilesToRetrieve, best.Count - MaxFilesToRetrieve);
@@ -340,7 +340,7 @@ namespace dtSearch.Engine
                 _position++;
                 return query;
             }
-            if (_position + 1 < _tokens.Count && _tokens[_position + 1].ToLowerInvariant() == "contains" && IsWord(token))
+            if (IsFieldName())
             {
                 string field = _tokens[_position];
                 _position += 2;
@@ -364,7 +364,7 @@ namespace dtSearch.Engine
             }
             else
             {
-                while (IsWord(Peek()) && !(_position + 1 < _tokens.Count && _tokens[_position + 1].ToLowerInvariant() == "contains" && words.Count > 0))
+                while (IsWord(Peek()) && !(words.Count > 0 && IsFieldName()))
                 {
                     words.AddRange(Words(Peek()));
                     _position++;
@@ -375,6 +375,12 @@ namespace dtSearch.Engine
                 throw Error();
             }
             return words;
+        }
+
+        /// <summary>Whether the next token is a field name: a word followed by "contains".</summary>
+        private bool IsFieldName()
+        {
+            return IsWord(Peek()) && _position + 1 < _tokens.Count && _tokens[_position + 1].ToLowerInvariant() == "contains";
         }
 
         private static List<string> Words(string token)

@@ -37,11 +37,6 @@ namespace TrackIt.Core.Search.Tests
             return results.ContainsKey(table) ? string.Join(",", results[table].Identifiers.OrderBy(id => int.Parse(id))) : "";
         }
 
-        private Search Local()
-        {
-            return SearchFactory.GetInstance(_fixture.Credentials);
-        }
-
         [Fact]
         public void ServiceServesRemoteClientsUntilStopped()
         {
@@ -101,7 +96,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void SearchFindsRecordsOfTwoTablesAndReportsBadRequests()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
                 SearchResults results = Find(search, "(boston or printer) and not hr*");
@@ -125,7 +120,7 @@ namespace TrackIt.Core.Search.Tests
         public void FullIndexIndexesEveryTableAndWritesItsFiles()
         {
             _fixture.Execute("INSERT INTO DBChangeLog VALUES (7, 'TASKS', 100, 'U', 'SUMMARY')");
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
                 Assert.Equal(5, search.GetIndexInfo().DocCount);
@@ -142,7 +137,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void IncrementalIndexAppliesInsertsUpdatesAndDeletes()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
                 _fixture.Execute(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "examples", "SearchClient", "SampleChanges.sql")));
@@ -159,7 +154,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void FullIndexOnRestartRunsWhenTheServiceInitializesAgain()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 search.PerformFullIndexOnRestart();
                 Assert.True(File.Exists(Path.Combine(_fixture.IndexPath, "FullIndexOnRestart.lock")));
@@ -178,7 +173,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void DataSetHoldsTheRecordsOfEveryTableFound()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
                 SearchResults results = Find(search, "boston or printer");
@@ -198,7 +193,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void StatusTellsTheLastRunsOfBothJobs()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 DateTime before = DateTime.Now.AddSeconds(-1);
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
@@ -216,7 +211,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void DisabledIndexingMakesFullIndexDoNothing()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 search.EnableIndexing(false);
                 Assert.False(search.GetCurrentFullIndexJobStatus().IsIndexingEnabled);
@@ -231,7 +226,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void IndexInfoTellsDocumentCountAndUpdateTime()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 DateTime before = DateTime.Now.AddSeconds(-1);
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
@@ -244,7 +239,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void LocalInstanceDescribesItself()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 Assert.Equal("tcp://" + Environment.MachineName + ":18191/Search", search.GetInstanceInformation().Uri);
                 Assert.True(search.IsRunning);

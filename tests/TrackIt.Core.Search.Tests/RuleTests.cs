@@ -19,15 +19,10 @@ namespace TrackIt.Core.Search.Tests
             _fixture.Reset();
         }
 
-        private Search Local()
-        {
-            return SearchFactory.GetInstance(_fixture.Credentials);
-        }
-
         [Fact]
         public void FullIndexReadsEveryBlockUnlessRowsAreLimited()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 Search.ConfigurationManager.General.FullIndexBlockSize = 2;
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
@@ -44,7 +39,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void IncrementalIndexFollowsTheChangeLogRules()
         {
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
                 // inserted then deleted: neither indexed nor removed
@@ -77,7 +72,7 @@ namespace TrackIt.Core.Search.Tests
         public void IncrementalIndexWaitsForAFullIndex()
         {
             _fixture.Execute("INSERT INTO DBChangeLog VALUES (1, 'TASKS', 100, 'U', 'SUMMARY')");
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
                 Assert.Equal(0, search.GetIndexInfo().DocCount);
@@ -120,7 +115,7 @@ namespace TrackIt.Core.Search.Tests
         public void FullIndexRefusesADialectOtherThanSqlServer()
         {
             TrackIt.Core.DataAccess.DataAccess.ConfigurationManager.ConnectionInformationConfiguration.Dialect = "NHibernate.Dialect.Oracle10gDialect";
-            using (Search search = Local())
+            using (Search search = _fixture.Local())
             {
                 Exception exception = Assert.ThrowsAny<Exception>(() => search.PerformIndex(new IndexHandler(_fixture.Credentials)));
                 Assert.Contains("ConfigurationError", exception.Message);

@@ -39,6 +39,11 @@ namespace TrackIt.Core.Search.Tests
             get { return Path.Combine(Folder, "index"); }
         }
 
+        public Search Local()
+        {
+            return SearchFactory.GetInstance(Credentials);
+        }
+
         public void Reset()
         {
             if (Directory.Exists(IndexPath))
@@ -54,7 +59,7 @@ namespace TrackIt.Core.Search.Tests
             general.FullIndexBlockSize = 500;
             general.DevelopmentNumRowsToIndex = 0;
             DataAccess.DataAccess.ConfigurationManager.ConnectionInformationConfiguration.Dialect = "NHibernate.Dialect.MsSql2008Dialect";
-            using (Search search = SearchFactory.GetInstance(Credentials))
+            using (Search search = Local())
             {
                 search.EnableIndexing(true);
             }
