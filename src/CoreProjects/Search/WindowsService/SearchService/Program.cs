@@ -7,7 +7,7 @@ using TrackIt.Core.Search.DTSearchImpl;
 namespace TrackIt.Search.Service
 {
     /// <summary>
-    /// The Search service program: starts the Search server and serves until Ctrl+C or SIGTERM.
+    /// The Search service program: starts the Search server and serves until Ctrl+C or SIGTERM; SIGHUP reinitializes it.
     /// </summary>
     internal static class Program
     {
@@ -18,7 +18,12 @@ namespace TrackIt.Search.Service
 
             Thread signalThread = new Thread(() =>
             {
-                UnixSignal.WaitAny(new UnixSignal[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
+                UnixSignal[] signals = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM), new UnixSignal(Signum.SIGHUP) };
+                while (UnixSignal.WaitAny(signals) == 2)
+                {
+                    signals[2].Reset();
+                    server.Reinitialize(null);
+                }
                 server.Stop();
             });
             signalThread.IsBackground = true;
