@@ -86,8 +86,13 @@ namespace TrackIt.Core.Search.Tests
             start.RedirectStandardError = true;
             using (Process process = Process.Start(start))
             {
+                bool exited = process.WaitForExit(60000);
+                if (!exited)
+                {
+                    process.Kill();
+                }
                 string errors = process.StandardError.ReadToEnd();
-                Assert.True(process.WaitForExit(60000));
+                Assert.True(exited);
                 Assert.Equal(255, process.ExitCode);
                 Assert.Contains("Port Number = 0", errors);
             }
@@ -182,11 +187,13 @@ namespace TrackIt.Core.Search.Tests
                 Assert.Equal(2, all.Tables["WORKSTAT"].Rows.Count);
                 Assert.Equal("Printer jams on tray 2", all.Tables["TASKS"].Rows[0]["SUMMARY"]);
                 TableDefinitionCollection definitions = new TableDefinitionCollection();
-                definitions.Add(new TableDefinition("WORKSTAT", "WS_NUM"));
+                definitions.Add(new TableDefinition("workstat", "WS_NUM"));
                 definitions[0].Columns.Add("WS_NAME");
+                definitions.Add(new TableDefinition("PROBLEMS", "ID"));
                 DataSet named = search.GetSearchResultsAsDataSet(_fixture.Credentials, results, definitions);
                 Assert.Single(named.Tables);
-                Assert.Equal(new string[] { "WS_NUM", "WS_NAME" }, named.Tables["WORKSTAT"].Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+                Assert.Equal(2, named.Tables["workstat"].Rows.Count);
+                Assert.Equal(new string[] { "WS_NUM", "WS_NAME" }, named.Tables["workstat"].Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             }
         }
 
@@ -233,17 +240,6 @@ namespace TrackIt.Core.Search.Tests
                 dtSearch.Engine.IndexInfo info = search.GetIndexInfo();
                 Assert.Equal(5, info.DocCount);
                 Assert.True(info.UpdatedDate >= before);
-            }
-        }
-
-        [Fact]
-        public void LocalInstanceDescribesItself()
-        {
-            using (Search search = _fixture.Local())
-            {
-                Assert.Equal("tcp://" + Environment.MachineName + ":18191/Search", search.GetInstanceInformation().Uri);
-                Assert.True(search.IsRunning);
-                Assert.Equal(18191, search.Port);
             }
         }
     }

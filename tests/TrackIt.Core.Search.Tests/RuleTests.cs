@@ -43,9 +43,8 @@ namespace TrackIt.Core.Search.Tests
             {
                 search.PerformIndex(new IndexHandler(_fixture.Credentials));
                 // inserted then deleted: neither indexed nor removed
-                _fixture.Execute("INSERT INTO TASKS (WOID, SUMMARY) VALUES (103, 'Ephemeral request')");
-                _fixture.Execute("INSERT INTO DBChangeLog VALUES (1, 'TASKS', 103, 'I', 'SUMMARY')");
-                _fixture.Execute("INSERT INTO DBChangeLog VALUES (2, 'TASKS', 103, 'D', 'SUMMARY')");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (1, 'TASKS', 101, 'I', 'SUMMARY')");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (2, 'TASKS', 101, 'D', 'SUMMARY')");
                 // a WORKSTAT column that is not searched: not re-indexed
                 _fixture.Execute("UPDATE WORKSTAT SET WS_USER = 'Zed Quinn' WHERE WS_NUM = 1");
                 _fixture.Execute("INSERT INTO DBChangeLog VALUES (3, 'WORKSTAT', 1, 'U', 'WS_PURCHASED')");
@@ -58,7 +57,7 @@ namespace TrackIt.Core.Search.Tests
                 _fixture.Execute("INSERT INTO DBChangeLog VALUES (5, 'WORKSTATION_STICKY_COMPONENTS', 5, 'U', NULL)");
                 search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
 
-                Assert.Equal(0, JobTests.Find(search, "ephemeral").Count);
+                Assert.Equal("101", JobTests.Ids(JobTests.Find(search, "logiciel"), "TASKS"));
                 Assert.Equal(0, JobTests.Find(search, "zed").Count);
                 Assert.Equal("2", JobTests.Ids(JobTests.Find(search, "officejet"), "WORKSTAT"));
                 Assert.Equal("3", JobTests.Ids(JobTests.Find(search, "payroll"), "WORKSTAT"));
@@ -71,11 +70,17 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void IncrementalIndexWaitsForAFullIndex()
         {
-            _fixture.Execute("INSERT INTO DBChangeLog VALUES (1, 'TASKS', 100, 'U', 'SUMMARY')");
             using (Search search = _fixture.Local())
             {
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                File.Delete(Path.Combine(_fixture.IndexPath, "LastDBChangeLogId.txt"));
+                _fixture.Execute("UPDATE TASKS SET SUMMARY = 'Toner low' WHERE WOID = 100");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (1, 'TASKS', 100, 'U', 'SUMMARY')");
+                _fixture.Execute("DELETE FROM TASKS WHERE WOID = 101");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (2, 'TASKS', 101, 'D', 'SUMMARY')");
                 search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
-                Assert.Equal(0, search.GetIndexInfo().DocCount);
+                Assert.Equal(0, JobTests.Find(search, "toner").Count);
+                Assert.Equal("101", JobTests.Ids(JobTests.Find(search, "logiciel"), "TASKS"));
             }
             Assert.False(File.Exists(Path.Combine(_fixture.IndexPath, "LastDBChangeLogId.txt")));
             Assert.False(File.Exists(Path.Combine(_fixture.IndexPath, "CurrentlyIncrementallyIndexing.lock")));
@@ -89,26 +94,6 @@ namespace TrackIt.Core.Search.Tests
             File.WriteAllText(lockFile, "left by a stopped service");
             new SearchServer().Reinitialize(null);
             Assert.False(File.Exists(lockFile));
-        }
-
-        [Fact]
-        public void FilterKeepsTheDefinedTablesWithTheirColumns()
-        {
-            SearchResults results = new SearchResults();
-            results.Add("WORKSTAT", new TableData(new TableDefinition("WORKSTAT", "WS_NUM")));
-            results["WORKSTAT"].Identifiers.AddRange(new string[] { "1", "3" });
-            results.Add("TASKS", new TableData(new TableDefinition("TASKS", "WOID")));
-            results["TASKS"].Identifiers.Add("100");
-            TableDefinitionCollection definitions = new TableDefinitionCollection();
-            definitions.Add(new TableDefinition("workstat", "WS_NUM"));
-            definitions[0].Columns.Add("WS_NAME");
-            definitions.Add(new TableDefinition("PROBLEMS", "ID"));
-
-            SearchResults filtered = results.Filter(definitions);
-
-            Assert.Equal(new string[] { "workstat" }, filtered.Keys);
-            Assert.Equal(new string[] { "1", "3" }, filtered["workstat"].Identifiers);
-            Assert.Equal(new string[] { "WS_NAME" }, filtered["workstat"].TableDefinition.Columns);
         }
 
         [Fact]
