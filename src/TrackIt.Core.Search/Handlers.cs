@@ -38,7 +38,6 @@ namespace TrackIt.Core.Search
     public class IndexHandler : IDisposable
     {
         private SecurityCredentials _credentials;
-        private string _nonOLEConnectionString;
         private List<string> _errors = new List<string>();
 
         /// <summary>Raised when a full index job completes.</summary>
@@ -68,18 +67,13 @@ namespace TrackIt.Core.Search
             get { return _errors; }
         }
 
-        /// <summary>The database connection string; the data access one when not set.</summary>
+        /// <summary>The database connection string: the data access one.</summary>
         public string NonOLEConnectionString
         {
             get
             {
-                if (_nonOLEConnectionString == null)
-                {
-                    return TrackIt.Core.DataAccess.DataAccess.ConfigurationManager.ConnectionInformationConfiguration.ConnectionString;
-                }
-                return _nonOLEConnectionString;
+                return TrackIt.Core.DataAccess.DataAccess.ConfigurationManager.ConnectionInformationConfiguration.ConnectionString;
             }
-            set { _nonOLEConnectionString = value; }
         }
 
         /// <summary>Raises IndexCompleted.</summary>
@@ -121,18 +115,9 @@ namespace TrackIt.Core.Search
     /// </summary>
     public class IndexCompletedEventArgs : EventArgs
     {
-        private IndexHandler _indexHandler;
-
         /// <summary>Creates the arguments for the completed job.</summary>
         public IndexCompletedEventArgs(IndexHandler indexHandler)
         {
-            _indexHandler = indexHandler;
-        }
-
-        /// <summary>The completed job.</summary>
-        public IndexHandler IndexHandler
-        {
-            get { return _indexHandler; }
         }
     }
 

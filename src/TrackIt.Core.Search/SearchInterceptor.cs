@@ -61,7 +61,6 @@ namespace TrackIt.Core.Search
         /// <summary>The delegator calls are handed on to.</summary>
         public ISearchSecureDelegator SecureDelegator
         {
-            get { return _secureDelegator; }
             set { _secureDelegator = value; }
         }
 

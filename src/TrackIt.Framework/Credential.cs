@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Serialization;
 using TrackIt.Framework.ErrorHandling;
 
 namespace TrackIt.Core.Credential
@@ -10,18 +9,9 @@ namespace TrackIt.Core.Credential
     [Serializable]
     public class SecurityCredentials
     {
-        private string _userName;
-
         /// <summary>Creates the credentials of the named user.</summary>
         public SecurityCredentials(string userName)
         {
-            _userName = userName;
-        }
-
-        /// <summary>The user's name.</summary>
-        public string UserName
-        {
-            get { return _userName; }
         }
     }
 
@@ -41,11 +31,6 @@ namespace TrackIt.Core.Credential
     {
         /// <summary>Creates the exception.</summary>
         public CredentialsNotInContextException(CredentialsErrorCode errorCode) : base(errorCode, null)
-        {
-        }
-
-        /// <summary>Deserializes the exception.</summary>
-        protected CredentialsNotInContextException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }

@@ -131,12 +131,10 @@ namespace TrackIt.Core.DataAccess
     /// </summary>
     public class DBSession : IDisposable
     {
-        private SecurityCredentials _credentials;
         private IDbConnection _connection;
 
         private DBSession(SecurityCredentials credentials)
         {
-            _credentials = credentials;
         }
 
         /// <summary>A new session of the user.</summary>

@@ -12,13 +12,11 @@ namespace TrackIt.Core.Security
     public class ComponentName
     {
         private string _identifier;
-        private string _password;
 
         /// <summary>Creates the component name.</summary>
         public ComponentName(string identifier, string password)
         {
             _identifier = identifier;
-            _password = password;
         }
 
         /// <summary>The component's identifier.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server: runs T-SQL on a SQLite file through Mono.Data.Sqlite, after dropping
-// WITH (NOLOCK) hints and SET statements (also SET options the client appends) and turning SELECT TOP n ... into ... LIMIT n.
+// WITH (NOLOCK) hints and SET options (also those the client appends) and turning SELECT TOP n ... into ... LIMIT n.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -31,9 +31,8 @@ namespace SqlServerStandIn
 
         private static readonly Regex GoLine = new Regex(@"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static readonly Regex NoLock = new Regex(@"\s*WITH\s*\(\s*NOLOCK\s*\)", RegexOptions.IgnoreCase);
-        private static readonly Regex SetStatement = new Regex(@"^\s*SET\s", RegexOptions.IgnoreCase);
         private static readonly Regex SetOption = new Regex(@"\bSET\s+\w+\s+(ON|OFF)\b", RegexOptions.IgnoreCase);
-        private static readonly Regex Top = new Regex(@"^(\s*SELECT\s+(?:DISTINCT\s+)?)TOP\s*\(?\s*(\d+)\s*\)?\s", RegexOptions.IgnoreCase);
+        private static readonly Regex Top = new Regex(@"^(\s*SELECT\s+)TOP\s+(\d+)\s", RegexOptions.IgnoreCase);
 
         private SqliteConnection _connection;
 
@@ -64,7 +63,7 @@ namespace SqlServerStandIn
         /// <summary>The statement in SQLite's SQL; null for one that is skipped.</summary>
         internal static string Translate(string statement)
         {
-            if (statement.Trim().Length == 0 || SetStatement.IsMatch(statement))
+            if (statement.Trim().Length == 0)
             {
                 return null;
             }
@@ -77,7 +76,7 @@ namespace SqlServerStandIn
             return statement;
         }
 
-        /// <summary>The statements of the text, split at semicolons outside quotes, brackets and comments.</summary>
+        /// <summary>The statements of the text, split at semicolons outside quotes and comments.</summary>
         internal static List<string> Split(string sql)
         {
             List<string> statements = new List<string>();
@@ -110,7 +109,7 @@ namespace SqlServerStandIn
                 else
                 {
                     current.Append(c);
-                    quote = c == '\'' ? '\'' : c == '"' ? '"' : c == '[' ? ']' : '\0';
+                    quote = c == '\'' ? '\'' : '\0';
                 }
             }
             statements.Add(current.ToString());

@@ -34,15 +34,6 @@ namespace SqlServerStandIn
             Bytes(data);
         }
 
-        public void EnvChange(byte type, string value)
-        {
-            TokenWriter body = new TokenWriter();
-            body.Byte(type);
-            body.BVarChar(value);
-            body.BVarChar("");
-            Token(0xE3, body);
-        }
-
         /// <summary>A DONE, DONEPROC or DONEINPROC token.</summary>
         public void Done(byte token, int status, int command, long rowCount)
         {
@@ -86,7 +77,6 @@ namespace SqlServerStandIn
         public byte Peek() { return _data[_position]; }
         public byte Byte() { return _data[_position++]; }
         public ushort UShort() { ushort value = BitConverter.ToUInt16(_data, _position); _position += 2; return value; }
-        public int Int() { int value = BitConverter.ToInt32(_data, _position); _position += 4; return value; }
 
         public byte[] Bytes(int count)
         {
@@ -102,44 +92,22 @@ namespace SqlServerStandIn
             return Encoding.Unicode.GetString(Bytes(characters * 2));
         }
 
-        /// <summary>A TYPE_INFO and its value; null for NULL.</summary>
+        /// <summary>A TYPE_INFO and its value.</summary>
         public object TypedValue()
         {
             byte type = Byte();
             switch (type)
             {
                 case 0x26:
-                case 0x68:
-                case 0x6D:
-                case 0x6F:
                     Byte();
                     int length = Byte();
-                    if (length == 0)
-                    {
-                        return null;
-                    }
                     byte[] value = Bytes(length);
-                    if (type == 0x6D)
-                    {
-                        return length == 4 ? BitConverter.ToSingle(value, 0) : BitConverter.ToDouble(value, 0);
-                    }
-                    if (type == 0x6F)
-                    {
-                        return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(value, 0)).AddMilliseconds(BitConverter.ToUInt32(value, 4) / 0.3);
-                    }
-                    return length == 1 ? value[0] : length == 2 ? BitConverter.ToInt16(value, 0) : length == 4 ? BitConverter.ToInt32(value, 0) : BitConverter.ToInt64(value, 0);
+                    return BitConverter.ToInt32(value, 0);
                 case 0xE7:
                 case 0xEF:
-                case 0xA7:
-                case 0xAF:
-                    ushort maximum = UShort();
+                    UShort();
                     Bytes(5);
-                    byte[] bytes = maximum == 0xFFFF ? PartiallyLengthPrefixed() : VarBytes();
-                    if (bytes == null)
-                    {
-                        return null;
-                    }
-                    return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
+                    return Encoding.Unicode.GetString(VarBytes());
                 default:
                     throw new NotSupportedException("Unsupported parameter type 0x" + type.ToString("X2"));
             }
@@ -147,25 +115,7 @@ namespace SqlServerStandIn
 
         private byte[] VarBytes()
         {
-            ushort length = UShort();
-            return length == 0xFFFF ? null : Bytes(length);
-        }
-
-        private byte[] PartiallyLengthPrefixed()
-        {
-            ulong total = BitConverter.ToUInt64(_data, _position);
-            _position += 8;
-            if (total == ulong.MaxValue)
-            {
-                return null;
-            }
-            MemoryStream value = new MemoryStream();
-            int chunk;
-            while ((chunk = Int()) != 0)
-            {
-                value.Write(Bytes(chunk), 0, chunk);
-            }
-            return value.ToArray();
+            return Bytes(UShort());
         }
     }
 }

@@ -108,9 +108,6 @@ namespace SqlServerStandIn
                             case 0x03:
                                 RunRpc(message, reply);
                                 break;
-                            case 0x06:
-                                reply.Done(0xFD, 0x0020, 0, 0);
-                                break;
                             default:
                                 reply.Error("Unsupported TDS message type " + type);
                                 reply.Done(0xFD, 0x0002, 0, 0);
@@ -204,9 +201,9 @@ namespace SqlServerStandIn
         #region Login
         private static void WritePreLogin(TokenWriter reply)
         {
-            // options: VERSION, ENCRYPTION (not supported), INSTOPT, MARS (off); then their data
-            byte[][] data = { new byte[] { 15, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 0x02 }, new byte[] { 0x00 }, new byte[] { 0x00 } };
-            byte[] tokens = { 0x00, 0x01, 0x02, 0x04 };
+            // options: VERSION, ENCRYPTION (not supported); then their data
+            byte[][] data = { new byte[] { 15, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 0x02 } };
+            byte[] tokens = { 0x00, 0x01 };
             int offset = tokens.Length * 5 + 1;
             for (int i = 0; i < tokens.Length; i++)
             {
@@ -226,9 +223,6 @@ namespace SqlServerStandIn
 
         private static void WriteLoginAck(TokenWriter reply)
         {
-            reply.EnvChange(1, "master");
-            reply.EnvChange(2, "us_english");
-            reply.EnvChange(4, PacketSize.ToString());
             TokenWriter collation = new TokenWriter();
             collation.Byte(7);
             collation.Byte((byte)Collation.Length);
@@ -267,7 +261,7 @@ namespace SqlServerStandIn
                 reader.Byte();
                 parameters.Add(new KeyValuePair<string, object>(name, reader.TypedValue()));
             }
-            if ((procedure != "#10" && !procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) || parameters.Count == 0)
+            if (procedure != "#10" || parameters.Count == 0)
             {
                 reply.Error("Could not find stored procedure '" + procedure + "'.");
                 reply.Done(0xFE, 0x0002, 0, 0);
@@ -300,8 +294,6 @@ namespace SqlServerStandIn
                 }
                 if (inProcedure)
                 {
-                    reply.Byte(0x79);
-                    reply.Int(0);
                     reply.Done(0xFE, 0, 0, 0);
                 }
                 else

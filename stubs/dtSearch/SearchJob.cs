@@ -1,5 +1,5 @@
 // Stand-in for the dtSearch engine (dtSearch.Engine): searches of an index. A request is made of words
-// (case-insensitive, * and ? wildcards; words side by side make a phrase), "quoted phrases", and, or, not,
+// (case-insensitive, * and ? wildcards; words side by side make a phrase), "quoted phrases", and, or, and not,
 // parentheses and "field contains word"; a file condition xfilter(name "pattern") keeps the documents whose name
 // matches the pattern.
 using System;
@@ -27,7 +27,7 @@ namespace dtSearch.Engine
         /// <summary>The document's name.</summary>
         public string Filename { get; set; }
         /// <summary>The number of hits in the document.</summary>
-        public int HitCount { get; set; }
+        internal int HitCount { get; set; }
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ namespace dtSearch.Engine
             int right = _right.Hits(words);
             if (_operator == "not")
             {
-                return right > 0 ? 0 : (_left == null ? 1 : _left.Hits(words));
+                return right > 0 ? 0 : _left.Hits(words);
             }
             int left = _left.Hits(words);
             if (_operator == "and")
@@ -245,7 +245,7 @@ namespace dtSearch.Engine
     }
 
     /// <summary>
-    /// Parses requests: or binds loosest, then and (also "and not"), then not, then parentheses, phrases and
+    /// Parses requests: or binds loosest, then and (also "and not"), then parentheses, phrases and
     /// "field contains phrase".
     /// </summary>
     internal class QueryParser
@@ -296,7 +296,7 @@ namespace dtSearch.Engine
 
         private Query ParseAnd()
         {
-            Query query = ParseNot();
+            Query query = ParsePrimary();
             while (Peek() == "and" || Peek() == "not")
             {
                 if (Peek() == "and")
@@ -306,24 +306,14 @@ namespace dtSearch.Engine
                 if (Peek() == "not")
                 {
                     _position++;
-                    query = new BooleanQuery("not", query, ParseNot());
+                    query = new BooleanQuery("not", query, ParsePrimary());
                 }
                 else
                 {
-                    query = new BooleanQuery("and", query, ParseNot());
+                    query = new BooleanQuery("and", query, ParsePrimary());
                 }
             }
             return query;
-        }
-
-        private Query ParseNot()
-        {
-            if (Peek() == "not")
-            {
-                _position++;
-                return new BooleanQuery("not", null, ParseNot());
-            }
-            return ParsePrimary();
         }
 
         private Query ParsePrimary()
