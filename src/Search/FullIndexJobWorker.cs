@@ -30,7 +30,14 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 handler.IsIncremental = false;
                 Log.InfoForce("Starting full indexing thread...");
                 IndexEventHandler eventHandler = new IndexEventHandler(handler);
-                handler.Index();
+                try
+                {
+                    handler.Index();
+                }
+                catch (Exception exception)
+                {
+                    handler.Errors.Add(exception.Message);
+                }
                 while (!(eventHandler.IsCompleted))
                 {
                     SystemUtility.Sleep(250);

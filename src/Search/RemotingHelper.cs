@@ -63,7 +63,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
                         properties["port"] = RemotingPort;
                         properties["bindTo"] = RemotingHost;
                         BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
-                        serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
+                        serverProvider.TypeFilterLevel = TypeFilterLevel.Low;
                         ServerChannel = new TcpChannel(properties, new BinaryClientFormatterSinkProvider(), serverProvider);
                         ChannelServices.RegisterChannel(ServerChannel, false);
                     }

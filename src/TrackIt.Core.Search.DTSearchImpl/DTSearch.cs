@@ -327,9 +327,9 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     results.Errors.Add(exception.Message);
                 }
 
-                //If the job reported no errors, build the results from the found documents,
+                //If the job ran and reported no errors, build the results from the found documents,
                 //otherwise collect the job's error messages.
-                if (0 == job.Errors.Count)
+                if (0 == job.Errors.Count && 0 == results.Errors.Count)
                 {
                     results = BuildSearchResults(job.Results);
                     string results2Log = string.Empty;

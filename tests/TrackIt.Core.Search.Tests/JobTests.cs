@@ -37,13 +37,40 @@ namespace TrackIt.Core.Search.Tests
             return results.ContainsKey(table) ? string.Join(",", results[table].Identifiers.OrderBy(id => int.Parse(id))) : "";
         }
 
+        /// <summary>
+        /// Starts the service program in a folder of its own, with the tests' settings changed by the pairs given.
+        /// </summary>
+        private Process StartService(string name, params string[] replacements)
+        {
+            string folder = Path.Combine(_fixture.Folder, name);
+            Directory.CreateDirectory(folder);
+            foreach (string file in new string[] { "TrackIt.Search.Service.exe", "TrackIt.Core.Search.DTSearchImpl.dll", "TrackIt.Framework.dll", "dtSearch.dll", "SearchDefinitions.xml" })
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file), true);
+            }
+            string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            for (int i = 0; i < replacements.Length; i += 2)
+            {
+                config = config.Replace(replacements[i], replacements[i + 1]);
+            }
+            File.WriteAllText(Path.Combine(folder, "TrackIt.Search.Service.exe.config"), config);
+            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(folder, "TrackIt.Search.Service.exe"));
+            start.UseShellExecute = false;
+            start.RedirectStandardError = true;
+            start.WorkingDirectory = folder;
+            return Process.Start(start);
+        }
+
         [Fact]
         public void ServiceServesRemoteClientsUntilStopped()
         {
             SearchServer server = new SearchServer();
-            Thread starter = new Thread(server.Start);
+            bool starterFinished = false;
+            ManualResetEvent started = new ManualResetEvent(false);
+            ManualResetEvent stopped = new ManualResetEvent(false);
+            Thread starter = new Thread(() => { server.Start(); started.Set(); stopped.WaitOne(); starterFinished = true; });
             starter.Start();
-            starter.Join();
+            started.WaitOne();
             try
             {
                 Assert.True(server.IsRunning);
@@ -61,7 +88,10 @@ namespace TrackIt.Core.Search.Tests
             finally
             {
                 server.Stop();
+                stopped.Set();
             }
+            starter.Join();
+            Assert.True(starterFinished);
             Assert.False(server.IsRunning);
             using (Search remote = new SearchRemote())
             {
@@ -73,18 +103,7 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void ServiceWithoutPortEndsWithMinusOne()
         {
-            string folder = Path.Combine(_fixture.Folder, "noport");
-            Directory.CreateDirectory(folder);
-            foreach (string file in new string[] { "TrackIt.Search.Service.exe", "TrackIt.Core.Search.DTSearchImpl.dll", "TrackIt.Framework.dll", "dtSearch.dll" })
-            {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file), true);
-            }
-            string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            File.WriteAllText(Path.Combine(folder, "TrackIt.Search.Service.exe.config"), config.Replace("key=\"RemotingPort\"", "key=\"NoPort\""));
-            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(folder, "TrackIt.Search.Service.exe"));
-            start.UseShellExecute = false;
-            start.RedirectStandardError = true;
-            using (Process process = Process.Start(start))
+            using (Process process = StartService("noport", "key=\"RemotingPort\"", "key=\"NoPort\""))
             {
                 bool exited = process.WaitForExit(60000);
                 if (!exited)
@@ -159,6 +178,20 @@ namespace TrackIt.Core.Search.Tests
         [Fact]
         public void FullIndexOnRestartRunsWhenTheServiceInitializesAgain()
         {
+            // a full index that fails when the service starts leaves the service running
+            Directory.CreateDirectory(Path.Combine(_fixture.Folder, "restart", "SearchIndex"));
+            File.WriteAllText(Path.Combine(_fixture.Folder, "restart", "SearchIndex", "FullIndexOnRestart.lock"), "");
+            using (Process service = StartService("restart", "MsSql2008Dialect", "Oracle10gDialect", "18191", "18192"))
+            {
+                bool exited = service.WaitForExit(10000);
+                if (!exited)
+                {
+                    service.Kill();
+                }
+                string errors = service.StandardError.ReadToEnd();
+                Assert.Contains("Full indexing errors", errors);
+                Assert.False(exited);
+            }
             using (Search search = _fixture.Local())
             {
                 search.PerformFullIndexOnRestart();

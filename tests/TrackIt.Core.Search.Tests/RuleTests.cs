@@ -68,6 +68,59 @@ namespace TrackIt.Core.Search.Tests
         }
 
         [Fact]
+        public void IncrementalIndexReadsEveryBlockOfChangedRecords()
+        {
+            using (Search search = _fixture.Local())
+            {
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                Search.ConfigurationManager.General.IncrementalIndexBlockSize = 1;
+                _fixture.Execute("UPDATE TASKS SET SUMMARY = 'Toner low' WHERE WOID = 101; INSERT INTO DBChangeLog VALUES (1, 'TASKS', 101, 'U', 'SUMMARY');"
+                    // a work order gone since its change was logged
+                    + "INSERT INTO DBChangeLog VALUES (2, 'TASKS', 50, 'U', 'SUMMARY');"
+                    + "UPDATE TASKS SET SUMMARY = 'Scanner offline' WHERE WOID = 100; INSERT INTO DBChangeLog VALUES (3, 'TASKS', 100, 'U', 'SUMMARY')");
+                search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
+                Assert.Equal("101", JobTests.Ids(JobTests.Find(search, "toner"), "TASKS"));
+                Assert.Equal("100", JobTests.Ids(JobTests.Find(search, "scanner"), "TASKS"));
+            }
+            Assert.Equal("3", File.ReadAllText(Path.Combine(_fixture.IndexPath, "LastDBChangeLogId.txt")).Trim());
+        }
+
+        [Fact]
+        public void IncrementalIndexKeepsItsPlaceWhenTheDatabaseFails()
+        {
+            string idFile = Path.Combine(_fixture.IndexPath, "LastDBChangeLogId.txt");
+            using (Search search = _fixture.Local())
+            {
+                search.PerformIndex(new IndexHandler(_fixture.Credentials));
+                string lastId = File.ReadAllText(idFile);
+                _fixture.Execute("UPDATE TASKS SET SUMMARY = 'Toner low' WHERE WOID = 100");
+                _fixture.Execute("INSERT INTO DBChangeLog VALUES (1, 'TASKS', 100, 'U', 'SUMMARY')");
+                // the change log can't be read; the localized values of the work order can't be read
+                string[][] failures =
+                {
+                    new string[] { "DROP VIEW vDBChangeLogValue", "CREATE VIEW vDBChangeLogValue AS SELECT DBChangeLogId, PkTableName, PkValue, InsertUpdateDeleteCode, ColumnName FROM DBChangeLog" },
+                    new string[] { "ALTER TABLE LOCALIZED_COLUMN_VALUE RENAME TO LOCALIZED_COLUMN_VALUE_OFF", "ALTER TABLE LOCALIZED_COLUMN_VALUE_OFF RENAME TO LOCALIZED_COLUMN_VALUE" }
+                };
+                foreach (string[] failure in failures)
+                {
+                    _fixture.Execute(failure[0]);
+                    try
+                    {
+                        search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
+                    }
+                    finally
+                    {
+                        _fixture.Execute(failure[1]);
+                    }
+                    Assert.Equal(lastId, File.ReadAllText(idFile));
+                }
+                search.PerformIncrementalIndex(new IndexHandler(_fixture.Credentials), null);
+                Assert.Equal("100", JobTests.Ids(JobTests.Find(search, "toner"), "TASKS"));
+            }
+            Assert.Equal("1", File.ReadAllText(idFile).Trim());
+        }
+
+        [Fact]
         public void IncrementalIndexWaitsForAFullIndex()
         {
             using (Search search = _fixture.Local())

@@ -57,6 +57,7 @@ namespace TrackIt.Core.Search.Tests
             Execute(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleData.sql")));
             GeneralConfiguration general = Search.ConfigurationManager.General;
             general.FullIndexBlockSize = 500;
+            general.IncrementalIndexBlockSize = 500;
             general.DevelopmentNumRowsToIndex = 0;
             DataAccess.DataAccess.ConfigurationManager.ConnectionInformationConfiguration.Dialect = "NHibernate.Dialect.MsSql2008Dialect";
             using (Search search = Local())

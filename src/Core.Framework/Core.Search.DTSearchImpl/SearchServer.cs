@@ -81,7 +81,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
             string remotingRegistrationName = "N/A";
             string remotingServiceURI = "N/A";
             
-            _runningThread = Thread.CurrentThread;
+            _runningThread = EnableServerMode ? Thread.CurrentThread : null;
             try
             {
                 remotingServiceURI = RemotingHelper.GetRemoteURI();

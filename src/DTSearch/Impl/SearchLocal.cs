@@ -719,7 +719,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
         private DTSearchImpl GetImplementationInstance()
         {
             DTSearchImpl impl = null;
-            InstanceCreationStrategyType creationStrategyType = InstanceCreationStrategyType.Singleton;
+            InstanceCreationStrategyType creationStrategyType = ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
 
             if (!IsCreationStrategyInitialized)
             {

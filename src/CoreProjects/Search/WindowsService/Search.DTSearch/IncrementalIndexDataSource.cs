@@ -158,7 +158,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     return false;
                 }
 
-                if (_insertsCount == 0 && _updatesCount == 0)
+                if (_insertsCount == 0 && _updatesCount == 0 && !_databaseFailed)
                 {
                     if (Log.IsDebugLoggingEnabled)
                     {
@@ -802,6 +802,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     catch (IOException iox)
                     {
                         Log.Error(iox.ToString());
+                        throw;
                     }
                     finally
                     {
@@ -1132,11 +1133,12 @@ namespace TrackIt.Core.Search.DTSearchImpl
 
                         Log.Error("Invalid row when attempting to incrementally update index: " + msg);
                         errorsFound = true;
-                        continue;
                     }
-
-                    pkValue = System.Convert.ToInt32(changeLogValue[0]);
-                    insertDeleteUpdateCode = (string)changeLogValue[1];
+                    else
+                    {
+                        pkValue = System.Convert.ToInt32(changeLogValue[0]);
+                        insertDeleteUpdateCode = (string)changeLogValue[1];
+                    }
 
                 }
                 catch (Exception format)
@@ -1195,6 +1197,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 return true;
             }
 
+            pkIndexIds.Sort();
             string lastRecord = "-1";
             for (int i = 0; i < pkIndexIds.Count; i += _indexBlockSize)
             {
@@ -1225,8 +1228,11 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     Log.Debug(count + " Record(s) returned for: " + sqlCommand.ToString());
                 }
 
-                int tablesCount = dataSet.Tables[searchTableDefinition.TableName].Rows.Count;
-                lastRecord = dataSet.Tables[searchTableDefinition.TableName].Rows[tablesCount - 1][searchTableDefinition.PrimaryKeyColumnName].ToString();
+                if (count > 0)
+                {
+                    int tablesCount = dataSet.Tables[searchTableDefinition.TableName].Rows.Count;
+                    lastRecord = dataSet.Tables[searchTableDefinition.TableName].Rows[tablesCount - 1][searchTableDefinition.PrimaryKeyColumnName].ToString();
+                }
             }//foreach block size
 
             return true;
@@ -1320,6 +1326,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
                         catch (Exception e)
                         {
                             Log.Error(e, "ERROR: Could not continue creating index");
+                            _databaseFailed = true;
+                            _databaseFailedErrorMessage = e.Message;
                             return;
                         }
 
