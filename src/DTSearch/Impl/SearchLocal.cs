@@ -728,7 +728,6 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     if (!IsCreationStrategyInitialized)
                     {
                         ImplementationClassName = ConfigurationManager.DeploymentSpec.ImplementationClass;
-                        creationStrategyType = ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
                         ConfigurationSection section = RampComponentConfiguration.GetComponentFrameworkConfigurationSection();
                         ParameterElement elem = section.GetParameter(Enum.GetName(typeof(InstanceCreationStrategyType), creationStrategyType) + "InstanceCreationStrategy");
                         String strategy = elem.GetAttribute("Class").Value;
