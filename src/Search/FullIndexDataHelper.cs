@@ -147,14 +147,14 @@ namespace TrackIt.Core.Search.DTSearchImpl
                         while (reader.Read())
                         {
                             Object propertyName = reader.GetValue(0);
-                            Object groupName = reader.GetValue(1);
-                            Object description = reader.GetValue(2);
+                            Object description = reader.GetValue(1);
+                            Object value = reader.GetValue(2);
                             String key = "col" + columnNumber;
-                            if (propertyName != null && groupName != null)
-                                key += ":" + propertyName.ToString() + ":" + groupName.ToString();
-                            if (description != null)
-                                description = description.ToString().Replace("\t", " ");
-                            sb.Append(key + "\t" + description + "\t");
+                            if (propertyName != null && description != null)
+                                key += ":" + propertyName.ToString() + ":" + description.ToString();
+                            if (value != null)
+                                value = value.ToString().Replace("\t", " ");
+                            sb.Append(key + "\t" + value + "\t");
                             columnNumber++;
                         }
                         reader.Close();
@@ -164,10 +164,10 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (Exception exception)
             {
-                Log.Error("ERROR!  Could not get property values for Asset: " + assetId + ": SQL: select compositepropertyname,componentdescription,componentvalue from vWorkStatCompCurrent$Search WITH (NOLOCK) where ws_num = @@assetId");
-                _indexHandler.Status = "ERROR!  Could not get property values for Asset: " + assetId + ": SQL: select compositepropertyname,componentdescription,componentvalue from vWorkStatCompCurrent$Search WITH (NOLOCK) where ws_num = @@assetId:" + ErrorUtility.GetExceptionReport(exception);
+                Log.Error("ERROR!  Could not get property values for Asset: " + assetId + ": SQL: " + GetPropertyValuesForAssetSQL);
+                _indexHandler.Status = "ERROR!  Could not get property values for Asset: " + assetId + ": SQL: " + GetPropertyValuesForAssetSQL + ":" + ErrorUtility.GetExceptionReport(exception);
                 Log.Error(ErrorUtility.GetExceptionReport(exception));
-                throw new System.Exception("ERROR!  Could not get property values for Asset: " + assetId + ": SQL: select compositepropertyname,componentdescription,componentvalue from vWorkStatCompCurrent$Search WITH (NOLOCK) where ws_num = @@assetId", exception);
+                throw new System.Exception("ERROR!  Could not get property values for Asset: " + assetId + ": SQL: " + GetPropertyValuesForAssetSQL, exception);
             }
         }
 

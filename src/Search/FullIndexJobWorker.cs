@@ -55,8 +55,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 foreach (string error in handler.Errors)
                 {
                     errorCount = errorCount + 1;
-                    string path = "Error " + errorCount.ToString() + ": " + error;
-                    builder.AppendLine(path);
+                    string line = "Error " + errorCount.ToString() + ": " + error;
+                    builder.AppendLine(line);
                 }
                 if (errorCount > 0)
                 {

@@ -446,9 +446,9 @@ namespace TrackIt.Core.Search.DTSearchImpl
                         Log.Info(ServiceLoggingCategory, "Performing index on {0} of {1} [{2}%]", statementKey, totalCount, CurrentFullIndexJobStatus.PercentCompleteAsString);
                         dataLoadOperationStopwatch.Start();
 
-                        string[] tableNameAndStatement = statementKeyData.Split(TableNameSeparator.ToCharArray());
+                        string[] statementAndTableName = statementKeyData.Split(TableNameSeparator.ToCharArray());
 
-                        fullIndexDataHelper.LoadData(tableNameAndStatement[0], tableNameAndStatement[1]);
+                        fullIndexDataHelper.LoadData(statementAndTableName[0], statementAndTableName[1]);
 
                         Log.Info(ServiceLoggingCategory, "Loaded statement in {0} seconds", dataLoadOperationStopwatch.Stop().ElapsedSeconds());
                         dataLoadOperationStopwatch.Start();
@@ -784,9 +784,9 @@ namespace TrackIt.Core.Search.DTSearchImpl
             {
                 using (TextReader textReader = new StreamReader(fileName))
                 {
-                    string maxTableIdOnFile = textReader.ReadLine();
+                    string lastDBChangeLogIdOnFile = textReader.ReadLine();
                     textReader.Close();
-                    lastDBChangeLogIdFromFile = int.Parse(maxTableIdOnFile);
+                    lastDBChangeLogIdFromFile = int.Parse(lastDBChangeLogIdOnFile);
                 }
 
             }
@@ -835,12 +835,9 @@ namespace TrackIt.Core.Search.DTSearchImpl
                         {
                             if (reader != null)
                             {
-                                if (reader != null)
-                                {
-                                    reader.Close();
-                                    reader.Dispose();
-                                    reader = null;
-                                }
+                                reader.Close();
+                                reader.Dispose();
+                                reader = null;
                             }
                         }
                     }
@@ -854,10 +851,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 {
                     if (connection != null)
                     {
-                        if (connection != null)
-                        {
-                            connection.Close();
-                        }
+                        connection.Close();
                     }
                 }
             }
@@ -947,7 +941,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     canIterate = false;
                 }
 
-                minPosition = (int)(idList[maxPosition]);
+                minPosition = idList[maxPosition];
                 indexStatements.Add(indexSQLStatement.ToString());
             }
             while (canIterate && (tableDefinition.MaxRows == 0 && GeneralConfiguration.DevelopmentNumRowsToIndex == 0));
@@ -1031,10 +1025,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 {
                     if (connection != null)
                     {
-                        if (connection != null)
-                        {
-                            connection.Close();
-                        }
+                        connection.Close();
                     }
                 }
             }

@@ -86,8 +86,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
         {
             get
             {
-                bool returnValue = _interceptor.IsRunning;
-                return returnValue;
+                return _interceptor.IsRunning;
             }
         }
 
@@ -127,8 +126,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -172,8 +171,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -215,8 +214,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -258,8 +257,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -303,8 +302,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -352,8 +351,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -399,8 +398,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -446,8 +445,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -491,8 +490,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -536,8 +535,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch (SocketException sockEx)
             {
-                string serviceURI = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
-                throw new SearchException(ErrorCode.ComponentInitializationError, serviceURI);
+                string message = "Could not contact Search Service at " + RemotingHelper.GetRemoteURI();
+                throw new SearchException(ErrorCode.ComponentInitializationError, message);
             }
             catch (Exception ex)
             {
@@ -626,7 +625,7 @@ namespace TrackIt.Core.Search.DTSearchImpl
         {
             ISearchSecureDelegator serviceRemoteProxy = GetServiceRemoteProxy();
 
-            _interceptor = (SearchInterceptor)InterceptorHelper.GetInterceptorInstance();
+            _interceptor = InterceptorHelper.GetInterceptorInstance();
             _interceptor.OnInit(_credentials);
             _interceptor.SecureDelegator = serviceRemoteProxy;
         }

@@ -96,15 +96,15 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     );
                 }
 
-                string indentation = string.Format("*** Starting Search Service with URI = {0}", remotingServiceURI);
-                ConfigurationLog.Info(indentation);
+                string message = string.Format("*** Starting Search Service with URI = {0}", remotingServiceURI);
+                ConfigurationLog.Info(message);
 
                 using (Configuration.Configuration service = TrackIt.Core.Configuration.ConfigurationFactory.GetInstance())
                 {
                     string configurationServiceUri = service.GetInstanceInformation().Uri;
                     Log.InfoForce(Search.ServiceLoggingCategory, string.Format(
                         "{0} accessing Configuration Service at {1}",
-                        indentation,
+                        message,
                         configurationServiceUri
                     ));
                 }
@@ -123,8 +123,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     service.OnRegister();
                 }
 
-                indentation = string.Format("*** Successfully started Search Service");
-                ConfigurationLog.Info(indentation);
+                message = "*** Successfully started Search Service";
+                ConfigurationLog.Info(message);
                 IsRunning = true;
 
                 if (EnableServerMode)
@@ -145,8 +145,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 IsRunning = false;
                 RemotingHelper.RemotingServerChannel = null;
                 
-                string indentation = string.Format("Could not start Search Service with URI = {0}", remotingServiceURI);
-                ConfigurationLog.Error(ex, indentation);
+                string message = string.Format("Could not start Search Service with URI = {0}", remotingServiceURI);
+                ConfigurationLog.Error(ex, message);
 
                 Environment.Exit(-1);
             }
@@ -167,9 +167,9 @@ namespace TrackIt.Core.Search.DTSearchImpl
             }
             catch { }
 
-            string indentation = string.Format("*** Stopped Search Service.");
-            ConfigurationLog.Info(indentation);
-            Log.InfoForce(Search.ServiceLoggingCategory, indentation);
+            string message = "*** Stopped Search Service.";
+            ConfigurationLog.Info(message);
+            Log.InfoForce(Search.ServiceLoggingCategory, message);
 
             RemotingHelper.RemotingServerChannel = null;
             if (_runningThread != null && _runningThread.IsAlive)

@@ -233,11 +233,11 @@ namespace TrackIt.Core.Search.DTSearchImpl
                 this.DocIsFile = false;
                 this.HaveDocBytes = false;
 
-                string string1 = _indexingStrings[_indexingStringsCounter];
-                int i = string1.IndexOf("|");
-                if (i < 0)
+                string indexingString = _indexingStrings[_indexingStringsCounter];
+                int separatorIndex = indexingString.IndexOf("|");
+                if (separatorIndex < 0)
                 {
-                    Log.Error("ERROR: Problem with IndexingString: " + string1);
+                    Log.Error("ERROR: Problem with IndexingString: " + indexingString);
                     if (_dataSet != null)
                     {
                         _dataSet.Dispose();
@@ -246,8 +246,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
                     return false;
                 }
 
-                this.DocName = string1.Substring(0, i);
-                this.DocFields = string1.Substring(i + 1);
+                this.DocName = indexingString.Substring(0, separatorIndex);
+                this.DocFields = indexingString.Substring(separatorIndex + 1);
                 if (Log.IsDebugLoggingEnabled)
                 {
                     Log.Debug("Indexing document: " + this.DocName);
@@ -613,12 +613,12 @@ namespace TrackIt.Core.Search.DTSearchImpl
                             }
                             else
                             {
-                                object inserteDeleteCode = reader.GetValue(1);
+                                object insertDeleteCode = reader.GetValue(1);
                                 object workstationCompInsertDeleteCode = reader.GetValue(2);
 
-                                if(!inserteDeleteCode.Equals(DBNull.Value))
+                                if(!insertDeleteCode.Equals(DBNull.Value))
                                 {
-                                    changeLogValue[1] = inserteDeleteCode;
+                                    changeLogValue[1] = insertDeleteCode;
                                 }
                                 else
                                 {
@@ -668,12 +668,12 @@ namespace TrackIt.Core.Search.DTSearchImpl
 
                     dbCommand.CommandType = CommandType.Text;
 
-                    IDataParameter dbChangeLogIdParameter = dbCommand.CreateParameter();
-                    dbChangeLogIdParameter.ParameterName = "assetId";
-                    dbChangeLogIdParameter.Value = assetId;
-                    dbChangeLogIdParameter.DbType = DbType.Int32;
+                    IDataParameter assetIdParameter = dbCommand.CreateParameter();
+                    assetIdParameter.ParameterName = "assetId";
+                    assetIdParameter.Value = assetId;
+                    assetIdParameter.DbType = DbType.Int32;
                     
-                    dbCommand.Parameters.Add(dbChangeLogIdParameter);
+                    dbCommand.Parameters.Add(assetIdParameter);
 
                     using (IDataReader reader = dbCommand.ExecuteReader())
                     {
@@ -1230,8 +1230,8 @@ namespace TrackIt.Core.Search.DTSearchImpl
 
                 if (count > 0)
                 {
-                    int tablesCount = dataSet.Tables[searchTableDefinition.TableName].Rows.Count;
-                    lastRecord = dataSet.Tables[searchTableDefinition.TableName].Rows[tablesCount - 1][searchTableDefinition.PrimaryKeyColumnName].ToString();
+                    int rowsCount = dataSet.Tables[searchTableDefinition.TableName].Rows.Count;
+                    lastRecord = dataSet.Tables[searchTableDefinition.TableName].Rows[rowsCount - 1][searchTableDefinition.PrimaryKeyColumnName].ToString();
                 }
             }//foreach block size
 
